@@ -1,4 +1,5 @@
-using System.Linq;
+using System.Collections.Generic;
+using HarmonyLib;
 using AntiItemTeleport;
 using Photon.Pun;
 using Photon.Realtime;
@@ -63,5 +64,25 @@ public sealed class JobTests
         string line = "[Teleport] Tom (76561190000000011, unverified) -> Item: Tom Lamp (kicked)";
         Assert.Contains("[Warning:Anti Item Teleport] " + line, Loaded.Log());
         Assert.Contains($"event 171 [0, {line}] to Others", Server.Sent);
+    }
+
+    [Fact]
+    public void GumballGrowsItsLinesForALaterJoiner()
+    {
+        Hosted();
+        var gumball = new GameObject("Gumball").AddComponent<GumballValuable>();
+        Server.Join("Gus", "76561190000000012");
+
+        Time.Step(0.1f);
+
+        Assert.DoesNotContain("Exception", Loaded.Log());
+        int players = SemiFunc.PlayerGetList().Count;
+        var lines = Traverse.Create(gumball).Field<List<GameObject>>("hypnosisLines").Value;
+        Assert.Equal(players, lines.Count);
+        Assert.Equal(players, Traverse.Create(gumball).Field<List<bool>>("playerInSight").Value.Count);
+        Assert.Equal(players, Traverse.Create(gumball).Field<List<bool>>("previouslySeenList").Value.Count);
+        Assert.NotNull(lines[^1].GetComponent<EyeLines>());
+        Assert.False(lines[^1].activeSelf);
+        Assert.Equal(gumball.HypnosisLinesParenTransform, lines[^1].transform.parent);
     }
 }

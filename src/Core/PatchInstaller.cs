@@ -37,6 +37,11 @@ internal static class PatchInstaller
         Apply("PhysGrabObjectImpactDetector.DestroyObject",
             AccessTools.Method(typeof(PhysGrabObjectImpactDetector), "DestroyObject"),
             Hook(typeof(CartRescue), nameof(CartRescue.Prefix)));
+
+        if (GumballRosterFix.Resolve())
+            Apply("GumballValuable.HandleLineVisuals",
+                AccessTools.Method(typeof(GumballValuable), "HandleLineVisuals"),
+                Hook(typeof(GumballRosterFix), nameof(GumballRosterFix.Prefix)));
     }
 
     internal static void TryInstallNetworkPatches()
