@@ -39,10 +39,10 @@ internal static class Program
         var aliceAvatar = SemiFunc.PlayerAvatarGetFromPhotonPlayer(alice);
         var lamp = Spawn("Lamp", new Vector3(8f, 0f, 0f)).AddComponent<ItemEquippable>();
         var drum = Spawn("Drum", new Vector3(9f, 0f, 0f)).AddComponent<ItemEquippable>();
-        lamp.Equip(aliceAvatar, 0);
-        drum.Equip(aliceAvatar, 2);
-        Step("Alice leaves holding the Lamp (slot 0) and the Drum (slot 2)", () => Server.Leave(alice));
+        Step("Alice equips the Lamp in slot 0 and the Drum in slot 2", () => { lamp.Equip(aliceAvatar, 0); drum.Equip(aliceAvatar, 2); });
         var slots = StatsManager.instance.playerInventories["76561190000000002"];
+        Console.WriteLine($"  Alice's saved slots: 0 = '{slots[0]}', 2 = '{slots[2]}'");
+        Step("Alice leaves holding them", () => Server.Leave(alice));
         Console.WriteLine($"  Lamp is at {lamp.transform.position}, Drum at {drum.transform.position}; "
             + $"Alice's saved slots: 0 = '{slots[0]}', 2 = '{slots[2]}'");
         Console.WriteLine($"  truck is at {TruckSafetySpawnPoint.instance.transform.position}");

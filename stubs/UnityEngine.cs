@@ -10,9 +10,8 @@ namespace UnityEngine
     public class Object
     {
         internal static readonly List<GameObject> Live = new();
-        private string _name;
 
-        public virtual string name { get => _name; set => _name = value; }
+        public virtual string name { get; set; }
 
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
         {
