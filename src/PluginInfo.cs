@@ -7,6 +7,6 @@ namespace AntiItemTeleport
     {
         internal const string Guid = "com.sybelio.anti_Item_teleport";
         internal const string Name = "Anti Item Teleport";
-        internal const string Version = "1.2.0";
+        internal const string Version = Plugin.Version;
     }
 }

@@ -16,8 +16,9 @@ public static class SemiFunc
     public static bool MenuLevel() => RunManager.instance.level == "Menu";
     public static bool IsMasterClientOrSingleplayer() => !PhotonNetwork.InRoom || PhotonNetwork.IsMasterClient;
 
+    // By the player itself: actor numbers repeat in other rooms, whose avatars stay here.
     public static PlayerAvatar PlayerAvatarGetFromPhotonPlayer(Player player) =>
-        PlayerGetList().FirstOrDefault(a => PhotonView.Get(a).OwnerActorNr == player.ActorNumber);
+        PlayerGetList().FirstOrDefault(a => a.player == player);
 
     public static PlayerAvatar PlayerAvatarLocal() => PlayerAvatarGetFromPhotonPlayer(PhotonNetwork.LocalPlayer);
     public static List<PlayerAvatar> PlayerGetList() => Object.FindObjectsOfType<PlayerAvatar>().ToList();

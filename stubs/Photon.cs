@@ -47,6 +47,8 @@ namespace Photon.Realtime
     {
         public string Name;
         internal bool publishUserId;
+        // Actor numbers count from 1, the creator, in each room.
+        internal int lastActor = 1;
     }
 
     public class RoomOptions
@@ -160,7 +162,7 @@ namespace Photon.Pun
         private static void ExecuteRpc(Hashtable rpcData, Player sender)
         {
             var view = PhotonView.Find((int)rpcData[(byte)0]);
-            string method = rpcData[(byte)5] is short index ? PhotonServerSettings.RpcList[index] : (string)rpcData[(byte)3];
+            string method = rpcData[(byte)5] is byte index ? PhotonServerSettings.RpcList[index] : (string)rpcData[(byte)3];
             foreach (var component in view.gameObject.components.ToArray())
                 component.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                     ?.Invoke(component, (object[])rpcData[(byte)4]);
@@ -174,7 +176,7 @@ namespace Photon.Pun
             if (index < 0)
                 rpcData[(byte)3] = method;
             else
-                rpcData[(byte)5] = (short)index;
+                rpcData[(byte)5] = (byte)index;
             ExecuteRpc(rpcData, sender);
         }
     }
@@ -207,8 +209,6 @@ namespace Photon.Pun
     // host: the server and the other players.
     public static class Server
     {
-        private static int _lastActor = 1;
-
         public static readonly List<string> Sent = new();
 
         // The user ID is seen only where the room publishes it; the avatar claims avatarSteamId,
@@ -217,7 +217,7 @@ namespace Photon.Pun
         {
             var player = new Player
             {
-                ActorNumber = ++_lastActor,
+                ActorNumber = ++PhotonNetwork.CurrentRoom.lastActor,
                 NickName = nickName,
                 UserId = PhotonNetwork.CurrentRoom.publishUserId ? userId : null,
             };

@@ -64,7 +64,10 @@ public sealed class JobTests
 
         Assert.Equal(0f, lamp.transform.position.y);
         string line = "[Teleport] Tom (76561190000000011, unverified) -> Item: Tom Lamp (kicked)";
-        Assert.Contains("[Warning:Anti Item Teleport] " + line, Loaded.Log());
+        string log = Loaded.Log();
+        Assert.Contains("[Warning:Anti Item Teleport] " + line, log);
+        // The shortcut index that PUN sends is a byte.
+        Assert.DoesNotContain("Unreadable RPC", log);
         Assert.Contains($"event 171 [0, {line}] to Others", Server.Sent);
     }
 
@@ -143,6 +146,17 @@ public sealed class JobTests
         Loaded.Log();
         Move(sender, box);
         Assert.Contains("-> Object: Kim Box (kicked)", Loaded.Log());
+
+        // Actor numbers restart in each room, so the first joiner of each new room has the same one.
+        foreach (string room in new[] { "Kick A", "Kick B" })
+        {
+            PhotonNetwork.CreateRoom(room, new RoomOptions());
+            var cheater = Server.Join(room, "76561190000000030");
+            Move(cheater, box);
+            Time.Step(2f);
+            Assert.Null(SemiFunc.PlayerAvatarGetFromPhotonPlayer(cheater));
+        }
+        Loaded.Log();
 
         Plugin.AutoKick.Value = false;
         var kept = Server.Join("Kay", "76561190000000016");

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Steamworks;
 using Steamworks.Data;
 using HarmonyLib;
+using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
 
@@ -12,6 +13,7 @@ internal static class Detection
 {
     private static AccessTools.FieldRef<SteamManager, Lobby> _currentLobby;
     private static readonly HashSet<int> Kicked = new();
+    private static Room _kickedRoom;
 
     internal static void Handle(GameObject target, Player sender)
     {
@@ -113,6 +115,12 @@ internal static class Detection
     {
         if (sender == null || !Plugin.AutoKick.Value)
             return false;
+        // Actor numbers restart in each room, so the kicks of an earlier room are forgotten.
+        if (_kickedRoom != PhotonNetwork.CurrentRoom)
+        {
+            Kicked.Clear();
+            _kickedRoom = PhotonNetwork.CurrentRoom;
+        }
         // Repeat detections count as kicked without sending another kick.
         if (Kicked.Contains(sender.ActorNumber))
             return true;

@@ -43,8 +43,8 @@ internal static class RpcDispatchGuard
         if (!rpcData.ContainsKey(KeyRpcIndex))
             return rpcData[KeyMethodName] as string;
 
-        // Throws if the index is not a short; the caller catches and lets the RPC through.
-        int index = (short)rpcData[KeyRpcIndex];
+        // PUN sends the index as a byte; anything else throws, and the caller lets the RPC through.
+        int index = (byte)rpcData[KeyRpcIndex];
         var rpcs = PhotonNetwork.PhotonServerSettings.RpcList;
         return index >= 0 && index < rpcs.Count ? rpcs[index] : null;
     }
