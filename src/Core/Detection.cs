@@ -20,7 +20,7 @@ internal static class Detection
         try
         {
             // Exempt moves are still blocked by the caller but are neither reported nor punished.
-            if (target == null || IsRedundantMove(target))
+            if (target == null || IsExemptMove(target))
                 return;
 
             // Kick runs before the report, even when the report is rate-limited away.
@@ -36,7 +36,7 @@ internal static class Detection
         }
     }
 
-    private static bool IsRedundantMove(GameObject target)
+    private static bool IsExemptMove(GameObject target)
     {
         var enemy = target.GetComponentInParent<EnemyParent>();
         // Enemies holding this child component are exempt wherever they move from.
