@@ -93,9 +93,8 @@ internal static class Detection
             // The field accessor is made once and kept for later calls.
             if (_currentLobby == null)
                 _currentLobby = AccessTools.FieldRefAccess<SteamManager, Lobby>("currentLobby");
-            foreach (var friend in _currentLobby(SteamManager.instance).Members)
+            foreach (var member in _currentLobby(SteamManager.instance).Members)
             {
-                var member = friend;
                 if (member.Id.Value.ToString() == userId)
                     return member;
             }
