@@ -12,7 +12,7 @@ namespace Tests;
 
 // Each test plays the game and the server around the loaded plug-in through the stand-ins' host calls.
 [Collection("game")]
-public sealed class JobTests
+public sealed class PluginTests
 {
     private static Vector3 Truck => TruckSafetySpawnPoint.instance.transform.position;
 
