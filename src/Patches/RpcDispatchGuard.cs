@@ -46,6 +46,6 @@ internal static class RpcDispatchGuard
         // PUN sends the index as a byte; anything else throws, and the caller lets the RPC through.
         int index = (byte)rpcData[KeyRpcIndex];
         var rpcs = PhotonNetwork.PhotonServerSettings.RpcList;
-        return index >= 0 && index < rpcs.Count ? rpcs[index] : null;
+        return index < rpcs.Count ? rpcs[index] : null;
     }
 }
